@@ -1,0 +1,1 @@
+namespace NordicWindmill{internal sealed class ConfigurationManagerAttributes{public bool? ShowRangeAsPercent;}}
