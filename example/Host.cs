@@ -43,7 +43,7 @@ public static class Host
         if (tick) windmill.SendMessage("UpdateSmelter");
     }
 
-    public static Transform Visual(GameObject windmill, string path) => windmill.transform.Find("NordicWindmill_Visuals/" + path);
+    public static Transform Visuals(GameObject windmill) => windmill.transform.Find("NordicWindmill_Visuals");
 
     // The largest distance of a mesh's vertices from the frame's z axis.
     public static float Radius(Transform display, Transform frame) =>

@@ -36,7 +36,7 @@ Run(40);
 Report("After the settings");
 
 Object.Destroy(manager);
-Console.WriteLine($"Unloaded: original renderers visible {original.enabled}, visuals left {Host.Visual(windmill, "") != null}, seconds per product {smelter.m_secPerProduct}");
+Console.WriteLine($"Unloaded: original renderers visible {original.enabled}, visuals left {Host.Visuals(windmill) != null}, seconds per product {smelter.m_secPerProduct}");
 return 0;
 
 BepInEx.Configuration.ConfigEntryBase Entry(string section, string key)
@@ -55,17 +55,17 @@ void Run(int ticks)
 void Report(string title)
 {
     Console.WriteLine($"{title}:");
-    Transform root = windmill.transform.Find("NordicWindmill_Visuals");
+    Transform root = Host.Visuals(windmill);
     Console.WriteLine($"  visuals: {(root ? string.Join(", ", root.GetComponentsInChildren<Transform>(true).Skip(1).Select(t => t.name)) : "none")}");
     Console.WriteLine($"  original renderers hidden: {!original.enabled}");
     Console.WriteLine($"  native tower top: {windmill.transform.Find("New/high").GetComponent<MeshFilter>().sharedMesh.bounds.max.y:F3}");
     if (root)
     {
-        Transform head = Host.Visual(windmill, "NativeYawingHead"), sails = head.Find("NativeSpinningSails");
-        Console.WriteLine($"  extended tower top: {Host.Visual(windmill, "OriginalExtendedTower").GetComponent<MeshFilter>().sharedMesh.bounds.max.y:F3}");
+        Transform head = root.Find("NativeYawingHead"), sails = head.Find("NativeSpinningSails");
+        Console.WriteLine($"  extended tower top: {root.Find("OriginalExtendedTower").GetComponent<MeshFilter>().sharedMesh.bounds.max.y:F3}");
         Console.WriteLine($"  sails radius: {Host.Radius(sails.Find("BlenderAuthoredSails"), sails):F3} (native {Host.Radius(mill.m_propeller.Find("high"), mill.m_propeller):F3})");
         Console.WriteLine($"  head height {head.position.y:F3} (boom {mill.m_bom.position.y:F3}), yaw {Yaw(head):F1} (boom {Yaw(mill.m_bom):F1})");
-        Console.WriteLine($"  sails turned {Degrees(sails.localRotation * Vector3.up):F1} (rotor {Degrees(mill.m_propeller.localRotation * Vector3.up):F1}), millstones at {Host.Visual(windmill, "VisibleNativeMillstones").position} (native {mill.m_grindstone.Find("high").position})");
+        Console.WriteLine($"  sails turned {Degrees(sails.localRotation * Vector3.up):F1} (rotor {Degrees(mill.m_propeller.localRotation * Vector3.up):F1}), millstones at {root.Find("VisibleNativeMillstones").position} (native {mill.m_grindstone.Find("high").position})");
         Transform box = root.Find("UpperTowerCollision");
         Console.WriteLine($"  upper tower collision: {(box ? $"size {box.GetComponent<BoxCollider>().size} at {box.localPosition}" : "none")}");
     }
