@@ -99,15 +99,17 @@ public sealed class PluginTests : IDisposable
         Assert.DoesNotContain("[Error", log.ToString());
     }
 
+    // Without New/high, too narrow to measure, or too short to cross the rail.
     [Theory]
-    [InlineData("New/high")]
-    [InlineData("New")]
-    public void AWindmillThatCannotBeMeasuredKeepsItsOriginal(string broken)
+    [InlineData(0f, 0f)]
+    [InlineData(.1f, 1f)]
+    [InlineData(1f, .5f)]
+    public void AWindmillThatCannotBeMeasuredKeepsItsOriginal(float width, float height)
     {
         GameObject windmill = Host.PlaceWindmill();
-        Transform part = windmill.transform.Find(broken);
-        if (broken == "New") part.localScale = new Vector3(.1f, 1f, .1f);
-        else part.name = "other";
+        Transform tower = windmill.transform.Find("New/high");
+        if (width == 0f) tower.name = "other";
+        tower.localScale = new Vector3(width, height, width);
         windmill.SendMessage("Start");
         Assert.Null(Host.Visuals(windmill));
         Assert.True(windmill.GetComponent<LODGroup>().enabled);
