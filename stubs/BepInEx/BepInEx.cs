@@ -12,10 +12,8 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class BepInPlugin : Attribute
     {
-        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = Version; }
-        public string GUID { get; }
+        public BepInPlugin(string GUID, string Name, string Version) { this.Name = Name; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -66,13 +64,8 @@ namespace BepInEx.Configuration
 
     public sealed class ConfigDescription
     {
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues, params object[] tags)
-        {
-            Description = description; AcceptableValues = acceptableValues; Tags = tags;
-        }
-        public string Description { get; }
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues, params object[] tags) { AcceptableValues = acceptableValues; }
         public AcceptableValueBase AcceptableValues { get; }
-        public object[] Tags { get; }
     }
 
     public abstract class AcceptableValueBase { internal abstract object Clamp(object value); }
