@@ -65,17 +65,25 @@ void Report(string title)
         Console.WriteLine($"  extended tower top: {root.Find("OriginalExtendedTower").GetComponent<MeshFilter>().sharedMesh.bounds.max.y:F3}");
         Console.WriteLine($"  sails radius: {Host.Radius(sails.Find("BlenderAuthoredSails"), sails):F3} (native {Host.Radius(mill.m_propeller.Find("high"), mill.m_propeller):F3})");
         Console.WriteLine($"  head height {head.position.y:F3} (boom {mill.m_bom.position.y:F3}), yaw {Yaw(head):F1} (boom {Yaw(mill.m_bom):F1})");
-        Console.WriteLine($"  sails turned {Degrees(sails.localRotation * Vector3.up):F1} (rotor {Degrees(mill.m_propeller.localRotation * Vector3.up):F1}), millstones at {root.Find("VisibleNativeMillstones").position} (native {mill.m_grindstone.Find("high").position})");
+        Console.WriteLine($"  sails turned {Turn(sails):F1} (rotor {Turn(mill.m_propeller):F1}), millstones at {root.Find("VisibleNativeMillstones").position} (native {mill.m_grindstone.Find("high").position})");
         Transform box = root.Find("UpperTowerCollision");
         Console.WriteLine($"  upper tower collision: {(box ? $"size {box.GetComponent<BoxCollider>().size} at {box.localPosition}" : "none")}");
     }
     Console.WriteLine($"  seconds per product {smelter.m_secPerProduct}, bake timer {windmill.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_bakeTimer, 0f):F2}, products {smelter.m_produced}");
 }
 
+// The heading of a transform's forward axis about y.
 static float Yaw(Transform t)
 {
     Vector3 forward = t.TransformDirection(new Vector3(0f, 0f, 1f));
-    return (float)(Math.Atan2(forward.x, forward.z) * 180 / Math.PI);
+    return Degrees(forward.x, forward.z);
 }
 
-static float Degrees(Vector3 up) => (float)(Math.Atan2(-up.x, up.y) * 180 / Math.PI);
+// The turn of a transform's up axis about its parent's z.
+static float Turn(Transform t)
+{
+    Vector3 up = t.localRotation * Vector3.up;
+    return Degrees(-up.x, up.y);
+}
+
+static float Degrees(float x, float y) => (float)(Math.Atan2(x, y) * 180 / Math.PI);
