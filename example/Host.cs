@@ -69,9 +69,9 @@ public static class Host
     {
         var points = new Vector3[sides * 4];
         var triangles = new int[sides * 6];
+        Vector3 Corner(int k) => new((float)Math.Cos(k * 2 * Math.PI / sides) * radius, 0f, (float)Math.Sin(k * 2 * Math.PI / sides) * radius);
         for (int i = 0; i < sides; i++)
         {
-            Vector3 Corner(int k) => new((float)Math.Cos(k * 2 * Math.PI / sides) * radius, 0f, (float)Math.Sin(k * 2 * Math.PI / sides) * radius);
             Vector3 p = Corner(i), q = Corner(i + 1);
             Quad(points, triangles, i, p + Vector3.up * bottom, p + Vector3.up * top, q + Vector3.up * top, q + Vector3.up * bottom);
         }

@@ -80,7 +80,6 @@ namespace UnityEngine
     {
         readonly N.Matrix4x4 rows;
         Matrix4x4(N.Matrix4x4 rows) { this.rows = rows; }
-        public static Matrix4x4 identity => new(N.Matrix4x4.Identity);
         public Matrix4x4 inverse => N.Matrix4x4.Invert(rows, out var inverted) ? new(inverted) : default;
         public Matrix4x4 transpose => new(N.Matrix4x4.Transpose(rows));
         public static Matrix4x4 TRS(Vector3 position, Quaternion rotation, Vector3 scale) =>

@@ -96,16 +96,15 @@ namespace UnityEngine
     public sealed class Transform : Component
     {
         internal readonly List<Transform> children = new();
-        Transform parentTransform;
         public Vector3 localPosition { get; set; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
-        public Transform parent => parentTransform;
+        public Transform parent { get; private set; }
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
             Vector3 worldPosition = position, worldScale = lossyScale; Quaternion worldRotation = rotation;
-            parentTransform?.children.Remove(this);
-            parentTransform = newParent;
+            parent?.children.Remove(this);
+            parent = newParent;
             newParent?.children.Add(this);
             if (!worldPositionStays) return;
             position = worldPosition; rotation = worldRotation;
