@@ -89,7 +89,7 @@ namespace BepInEx.Configuration
         public void SetSerializedValue(string value)
         {
             try { BoxedValue = Convert.ChangeType(value, BoxedValue.GetType(), CultureInfo.InvariantCulture); }
-            catch (FormatException error) { Console.WriteLine($"[Warning:   BepInEx] Config value of setting could not be parsed and will be ignored. Reason: {error.Message}; Value: {value}"); }
+            catch (FormatException error) { Console.WriteLine($"[Warning:   BepInEx] The text \"{value}\" given for a setting did not parse ({error.Message}), so the setting keeps its value {BoxedValue}."); }
         }
     }
 
