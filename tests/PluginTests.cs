@@ -99,6 +99,18 @@ public sealed class PluginTests : IDisposable
         Assert.DoesNotContain("[Error", log.ToString());
     }
 
+    // The sails keep the blade multiple of a rotor scaled within the windmill, measured in their own frames.
+    [Fact]
+    public void AScaledRotorGetsSailsOfTheSameMultiple()
+    {
+        GameObject windmill = Host.PlaceWindmill();
+        Transform rotor = windmill.GetComponent<Windmill>().m_propeller;
+        rotor.localScale = Vector3.one * 1.5f;
+        windmill.SendMessage("Start");
+        Transform sails = Host.Visuals(windmill).Find("NativeYawingHead/NativeSpinningSails");
+        Assert.Equal(Host.Radius(rotor.Find("high"), rotor) * 1.5852476f, Host.Radius(sails.Find("BlenderAuthoredSails"), sails), 3);
+    }
+
     // Without New/high, too narrow to measure, or too short to cross the rail.
     [Theory]
     [InlineData(0f, 0f)]

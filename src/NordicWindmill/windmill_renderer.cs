@@ -43,7 +43,7 @@ public sealed class NordicVisual : MonoBehaviour
     private bool[] lodStates;
     private Collider[] rotatingColliders;
     private bool[] colliderStates;
-    private float ground, nativeRadius, nativeHeight, baseRadius, nativePlane, rotorHeight, headLift;
+    private float ground, nativeRadius, nativeHeight, baseRadius, nativePlane, rotorHeight, headLift, rotorRadius;
     private GameObject visualRoot;
     private Transform head, sails, nativeBase, nativeStone, stoneProxy;
     private bool initialized;
@@ -74,7 +74,7 @@ public sealed class NordicVisual : MonoBehaviour
             if (!rf || !rf.sharedMesh) throw new InvalidOperationException("Native rotor high mesh not found.");
             Bounds rb = BoundsOf(new[] { rf }, rotor);
             nativePlane = rb.center.z;
-            nativeRadius = MeasureRadius(rf, rotor, rb.center);
+            nativeRadius = rotorRadius = MeasureRadius(rf, rotor, rb.center);
             // The larger of the rotor's x and y axis lengths, measured in windmill space, turns a
             // radius measured in rotor space into windmill units. For example, a rotor scaled 1.5
             // gives a radius of 2 times 1.5, which is 3.
@@ -167,7 +167,7 @@ public sealed class NordicVisual : MonoBehaviour
             sails.localScale = rotor.localScale;
             Transform sourceSails = rotor.Find("high");
             Transform sailDisplay = CloneLocalDisplay(sourceSails, sails, "BlenderAuthoredSails");
-            Mesh authoredRotor = AuthoredRotorMesh.Create(sourceSails.GetComponent<MeshFilter>(), rotor, nativeRadius, Plugin.Blades.Value, nativePlane);
+            Mesh authoredRotor = AuthoredRotorMesh.Create(sourceSails.GetComponent<MeshFilter>(), rotor, rotorRadius, Plugin.Blades.Value, nativePlane);
             meshes.Add(authoredRotor); sailDisplay.GetComponent<MeshFilter>().sharedMesh = authoredRotor;
             // LOD groups are turned off before the renderers, so no LOD switch can re-enable a
             // hidden original.
