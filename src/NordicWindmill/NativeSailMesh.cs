@@ -70,12 +70,12 @@ namespace NordicWindmill
             Mesh original=source.sharedMesh;if(original==null||!original.isReadable)throw new InvalidOperationException("Native sail mesh not readable. Original retained.");
             // Vertices are moved into rotor space so the blade geometry is measured about the
             // rotor axis.
-            var ov=original.vertices;var on=original.normals;var oc=original.colors;var inverse=rotor.worldToLocalMatrix*source.transform.localToWorldMatrix;
+            var ov=original.vertices;var on=original.normals;var oc=original.colors;var toRotor=rotor.worldToLocalMatrix*source.transform.localToWorldMatrix;
             var oldUV=new List<Vector4>[8];for(int i=0;i<8;i++){oldUV[i]=new List<Vector4>();original.GetUVs(i,oldUV[i]);}
-            var source4=new Vertex[ov.Length];
+            var sourceVertices=new Vertex[ov.Length];
             // Normals, colours and UV channels are copied only when their count matches the vertex
             // count; otherwise defaults stand in (up, white, zero).
-            for(int i=0;i<ov.Length;i++){var ws=inverse.MultiplyPoint3x4(ov[i]);source4[i]=new Vertex{P=ws,N=on.Length==ov.Length?inverse.inverse.transpose.MultiplyVector(on[i]).normalized:Vector3.up,C=oc.Length==ov.Length?oc[i]:Color.white,UV=new Vector4[8]};for(int u=0;u<8;u++)if(oldUV[u].Count==ov.Length)source4[i].UV[u]=oldUV[u][i];}
+            for(int i=0;i<ov.Length;i++){sourceVertices[i]=new Vertex{P=toRotor.MultiplyPoint3x4(ov[i]),N=on.Length==ov.Length?toRotor.inverse.transpose.MultiplyVector(on[i]).normalized:Vector3.up,C=oc.Length==ov.Length?oc[i]:Color.white,UV=new Vector4[8]};for(int u=0;u<8;u++)if(oldUV[u].Count==ov.Length)sourceVertices[i].UV[u]=oldUV[u][i];}
             var output=new List<Vector3>();var outputColors=new List<Color>();var outputUV=new List<Vector4>[8];for(int u=0;u<8;u++)outputUV[u]=new List<Vector4>();
             var submeshes=new List<int[]>();
             for(int submesh=0;submesh<original.subMeshCount;submesh++)
@@ -83,7 +83,7 @@ namespace NordicWindmill
                 var indices=new List<int>();var triangles=original.GetTriangles(submesh);
                 Action<List<Vertex>,int> add=(poly,blade)=>{
                     if(poly.Count<3)return;int start=output.Count;
-                    foreach(var v in poly){var p=new Point(v.P.x,v.P.y,v.P.z);var outP=NativeSailShape.Position(p,radius,settings,blade);output.Add(inverse.inverse.MultiplyPoint3x4(new Vector3(outP.X,outP.Y,outP.Z)));outputColors.Add(v.C);for(int u=0;u<8;u++)outputUV[u].Add(v.UV[u]);}
+                    foreach(var v in poly){var p=new Point(v.P.x,v.P.y,v.P.z);var outP=NativeSailShape.Position(p,radius,settings,blade);output.Add(toRotor.inverse.MultiplyPoint3x4(new Vector3(outP.X,outP.Y,outP.Z)));outputColors.Add(v.C);for(int u=0;u<8;u++)outputUV[u].Add(v.UV[u]);}
                     // Fan-triangulates the convex clipped polygon, dropping slivers with near-zero
                     // area that clipping can produce.
                     for(int i=1;i<poly.Count-1;i++)if(Vector3.Cross(output[start+i]-output[start],output[start+i+1]-output[start]).sqrMagnitude>1e-12f)indices.AddRange(new[]{start,start+i,start+i+1});
@@ -91,21 +91,21 @@ namespace NordicWindmill
                 // Every triangle is tested against all four blades; the sector clips discard the
                 // parts outside each blade, so each piece lands in exactly one blade.
                 for(int t=0;t<triangles.Length;t+=3)for(int blade=0;blade<4;blade++){
-                    var poly=new List<Vertex>{source4[triangles[t]],source4[triangles[t+1]],source4[triangles[t+2]]};
+                    var poly=new List<Vertex>{sourceVertices[triangles[t]],sourceVertices[triangles[t+1]],sourceVertices[triangles[t+2]]};
                     poly=Sector(poly,blade,false);poly=Sector(poly,blade,true);var cuts=new List<float>{NativeSailShape.Root(radius),NativeSailShape.InnerEnd(radius),NativeSailShape.MiddleEnd(radius)};
                     // Extra cuts every 0.2 units keep triangles short enough that the bending
                     // follows the curve instead of stretching long edges.
                     for(float y=NativeSailShape.Root(radius)+0.2f;y<radius*0.95f;y+=0.2f)cuts.Add(y);cuts.Sort();
                     // Each slice below the cut is emitted, then the remainder above it is kept for
                     // the next cut.
-                    foreach(float cut in cuts){float y=(float)cut;add(Clip(poly,blade,y,true),blade);poly=Clip(poly,blade,y,false);if(poly.Count<3)break;}add(poly,blade);
+                    foreach(float cut in cuts){add(Clip(poly,blade,cut,true),blade);poly=Clip(poly,blade,cut,false);if(poly.Count<3)break;}add(poly,blade);
                 }
                 submeshes.Add(indices.ToArray());
             }
             // Measures the largest radius after bending, in rotor space, so the whole result can
             // be rescaled to the target.
-            float raw=0;foreach(var o in output){var w=inverse.MultiplyPoint3x4(o);raw=Math.Max(raw,(float)Math.Sqrt(w.x*w.x+w.y*w.y));}
-            for(int i=0;i<output.Count;i++){var world=inverse.MultiplyPoint3x4(output[i]);var n=NativeSailShape.NormalizeRadius(new Point(world.x,world.y,world.z),radius,raw,settings.Radius);output[i]=inverse.inverse.MultiplyPoint3x4(new Vector3(n.X,n.Y,n.Z));}
+            float raw=0;foreach(var o in output){var w=toRotor.MultiplyPoint3x4(o);raw=Math.Max(raw,(float)Math.Sqrt(w.x*w.x+w.y*w.y));}
+            for(int i=0;i<output.Count;i++){var rotorPoint=toRotor.MultiplyPoint3x4(output[i]);var n=NativeSailShape.NormalizeRadius(new Point(rotorPoint.x,rotorPoint.y,rotorPoint.z),radius,raw,settings.Radius);output[i]=toRotor.inverse.MultiplyPoint3x4(new Vector3(n.X,n.Y,n.Z));}
             // UInt32 indices because the slicing can push the vertex count past 65535.
             var result=new Mesh{name="ThreeSegmentNativeSails",indexFormat=UnityEngine.Rendering.IndexFormat.UInt32};
             result.SetVertices(output);result.SetColors(outputColors);for(int i=0;i<8;i++)if(oldUV[i].Count==ov.Length)result.SetUVs(i,outputUV[i]);
