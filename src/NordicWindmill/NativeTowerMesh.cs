@@ -41,7 +41,7 @@ internal static class NativeTowerMesh
     var normalMatrix = m.inverse.transpose;
     if (lift <= 0.00001f)
     {
-      var exact = UnityEngine.Object.Instantiate(mesh);
+      var exact = Object.Instantiate(mesh);
       exact.name = "OriginalTowerAtVanillaHeight";
       var exactVertices = exact.vertices; var exactNormals = exact.normals;
       for (var i = 0; i < exactVertices.Length; i++)
@@ -79,7 +79,7 @@ internal static class NativeTowerMesh
       minUV[c] = new Vector2(Math.Min(minUV[c].x,p.x), Math.Min(minUV[c].y,p.y)); maxUV[c] = new Vector2(Math.Max(maxUV[c].x,p.x), Math.Max(maxUV[c].y,p.y));
     }
     var positions = new List<Vector3>(); var normals = new List<Vector3>(); var tex = new List<Vector2>(); var tex2 = new List<Vector2>(); var col = new List<Color>();
-    var subTriangles = new List<int[]>(); var done = 0;
+    var subTriangles = new List<int[]>(); var wallCuts = 0;
     for (var sm = 0; sm < mesh.subMeshCount; sm++)
     {
       var triangles = new List<int>();
@@ -141,10 +141,10 @@ internal static class NativeTowerMesh
         var component=find(old[t]);
         // The texture is sampled from the piece's span between max(minY, 2.15) and min(maxY,
         // Rail); if that span is under 0.01 it falls back to the piece's own minY.
-        var topY=Math.Max(minY[component], 2.15f);
-        var bottom=Math.Min(maxY[component],Rail);
-        if (bottom-topY<.01f) topY=minY[component];
-        var side=Math.Max(.01f,bottom-topY);
+        var spanBottom=Math.Max(minY[component], 2.15f);
+        var spanTop=Math.Min(maxY[component],Rail);
+        if (spanTop-spanBottom<.01f) spanBottom=minY[component];
+        var side=Math.Max(.01f,spanTop-spanBottom);
         // Keeps wall UVs inside the UV box of the same connected piece so no texture from a
         // neighbouring region shows.
         Func<Vector2,Vector2> clampUv=p=>new Vector2(Math.Max(minUV[component].x,Math.Min(maxUV[component].x,p.x)),Math.Max(minUV[component].y,Math.Min(maxUV[component].y,p.y)));
@@ -155,17 +155,17 @@ internal static class NativeTowerMesh
           var hi=Math.Min(side,lift-y);
           var a=first; var b=second; var c=first; var d=second;
           a.P+=Vector3.up*y; b.P+=Vector3.up*y; c.P+=Vector3.up*(y+hi); d.P+=Vector3.up*(y+hi);
-          a.UV=clampUv(first.UV+tu*(topY-Rail)); b.UV=clampUv(second.UV+tu*(topY-Rail));
-          c.UV=clampUv(first.UV+tu*(topY+hi-Rail)); d.UV=clampUv(second.UV+tu*(topY+hi-Rail));
+          a.UV=clampUv(first.UV+tu*(spanBottom-Rail)); b.UV=clampUv(second.UV+tu*(spanBottom-Rail));
+          c.UV=clampUv(first.UV+tu*(spanBottom+hi-Rail)); d.UV=clampUv(second.UV+tu*(spanBottom+hi-Rail));
           emit(new List<Vertex>{a,b,d,c},0f);
         }
-        done++;
+        wallCuts++;
       }
       subTriangles.Add(triangles.ToArray());
     }
     // Fewer than four wall cuts means the cross-section was not found, so the caller keeps the
     // original mesh.
-    if (done < 4) throw new InvalidOperationException("Native tower cross-section not found. Original retained.");
+    if (wallCuts < 4) throw new InvalidOperationException("Native tower cross-section not found. Original retained.");
     // 32-bit indices, because emit adds fresh vertices for every polygon and the count can pass
     // 65535.
     var output = new Mesh(); output.name = "OriginalTowerWithStraightInsertedSection"; output.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
