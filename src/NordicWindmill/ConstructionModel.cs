@@ -101,7 +101,7 @@ m.Beam(point(x0-w0*.18f,y0,-.01f),point(x0+w0*.82f,y0,w0*.23f),spar*.5f,spar*.5f
 }
 // Edge frames follow the panel outline at u = -0.18 and 0.82, the same offsets the panels use.
 // They have 12 segments, so they are smoother than the nine sections.
-foreach(float tipAlong in new[]{-.18f,.82f}){float tipRoot=tipAlong;for(int i=0;i<12;i++){float v0=i/12f,v1=(i+1)/12f;float w0=radius*(.09f+.16f*(float)Math.Sin(v0*Math.PI*.65)),w1=radius*(.09f+.16f*(float)Math.Sin(v1*Math.PI*.65));m.Beam(point(-radius*.065f*v0+w0*tipRoot,radius*(.23f+.75f*v0),w0*tipRoot*.28f),point(-radius*.065f*v1+w1*tipRoot,radius*(.23f+.75f*v1),w1*tipRoot*.28f),spar*.7f,spar*.7f,Finish.Wood);
+foreach(float tipAlong in new[]{-.18f,.82f}){for(int i=0;i<12;i++){float v0=i/12f,v1=(i+1)/12f;float w0=radius*(.09f+.16f*(float)Math.Sin(v0*Math.PI*.65)),w1=radius*(.09f+.16f*(float)Math.Sin(v1*Math.PI*.65));m.Beam(point(-radius*.065f*v0+w0*tipAlong,radius*(.23f+.75f*v0),w0*tipAlong*.28f),point(-radius*.065f*v1+w1*tipAlong,radius*(.23f+.75f*v1),w1*tipAlong*.28f),spar*.7f,spar*.7f,Finish.Wood);
 }
 }
 }
