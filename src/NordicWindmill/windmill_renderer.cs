@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Linq = System.Linq;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Object = UnityEngine.Object;
@@ -62,11 +61,11 @@ public sealed class NordicVisual : MonoBehaviour
             colliderStates = rotatingColliders.Select(c => c.enabled).ToArray();
             // Both casings of the child path are accepted. If neither exists, Initialize stops
             // before any state is changed, and the catch still calls Restore.
-            Transform source_ = transform.Find("New/high") ?? transform.Find("new/high");
-            if (!source_) throw new InvalidOperationException("Unsupported windmill: healthy New/high mesh not found. Original retained.");
-            nativeBase = source_;
+            Transform nativeHigh = transform.Find("New/high") ?? transform.Find("new/high");
+            if (!nativeHigh) throw new InvalidOperationException("Unsupported windmill: healthy New/high mesh not found. Original retained.");
+            nativeBase = nativeHigh;
             nativeStone = mill.m_grindstone ? mill.m_grindstone.Find("high") : null;
-            Bounds b = BoundsOf(source_.GetComponentsInChildren<MeshFilter>(true), transform);
+            Bounds b = BoundsOf(nativeHigh.GetComponentsInChildren<MeshFilter>(true), transform);
             ground = b.min.y;
             rotorHeight = transform.InverseTransformPoint(rotor.position).y;
             baseRadius = Mathf.Min(b.size.x, b.size.z) * .46f;
@@ -182,7 +181,7 @@ public sealed class NordicVisual : MonoBehaviour
             foreach (AudioSource loop in mill.m_sfxLoops) if (loop && loop.transform.IsChildOf(boom)) MoveNative(loop.transform, layout);
             // The box starts 3.76 above the windmill origin and spans the added height, with a 0.1
             // minimum so a zero lift still gives a valid collider.
-            if (Plugin.ExtensionCollision.Value) { GameObject collider = new("UpperTowerCollision"); collider.layer = CollisionLayer(); collider.transform.SetParent(visualRoot.transform,false); float center=3.76f; float collisionHeight=Mathf.Max(.1f,towerLift); collider.transform.localPosition=Vector3.up*(center+collisionHeight*.5f); BoxCollider box=collider.AddComponent<BoxCollider>(); box.size=new Vector3(1.95f,collisionHeight,1.95f); }
+            if (Plugin.ExtensionCollision.Value) { GameObject collider = new("UpperTowerCollision"); collider.layer = CollisionLayer(); collider.transform.SetParent(visualRoot.transform,false); float collisionHeight=Mathf.Max(.1f,towerLift); collider.transform.localPosition=Vector3.up*(NativeTowerMesh.Rail+collisionHeight*.5f); BoxCollider box=collider.AddComponent<BoxCollider>(); box.size=new Vector3(1.95f,collisionHeight,1.95f); }
             FollowNative();
             Plugin.LogDesign($"Nordic Windmill 0.1.0: nativeHeight={nativeHeight}, radius={nativeRadius}, nativeBladePlane={nativePlane}, newCentre={layout.Centre}, newBladePlane={layout.RotorPlane}");
         }
@@ -246,15 +245,14 @@ public sealed class NordicVisual : MonoBehaviour
 
     private Material[] CreateMaterials()
     {
-        Material source = Linq.Enumerable.SelectMany(originals, r => r.sharedMaterials).FirstOrDefault(Usable);
+        Material source = originals.SelectMany(r => r.sharedMaterials).FirstOrDefault(Usable);
         // Only materials approved by MaterialRules are used, so the tower never gets a transparent
         // or snow shader.
         if (!source) throw new InvalidOperationException("No safe Custom/Piece material; refusing snow/transparent shader fallback.");
         Material wood = FindMaterial(new[] { "wood_pole", "wood_wall_half", "wood_wall" }, source);
-        Material wood0 = Tint(wood, new Color(.9f,.82f,.7f), "Wood");
         // Every Finish slot gets the same wood material, so the array can be indexed by
         // (int)Finish.
-        return Enumerable.Repeat(wood0, Enum.GetNames(typeof(Finish)).Length).ToArray();
+        return Enumerable.Repeat(Tint(wood, new Color(.9f,.82f,.7f), "Wood"), Enum.GetNames(typeof(Finish)).Length).ToArray();
     }
 
     private static bool Usable(Material m)
@@ -270,7 +268,7 @@ public sealed class NordicVisual : MonoBehaviour
         foreach (string name in names)
         {
             GameObject prefab = ZNetScene.instance.GetPrefab(name); if (!prefab) continue;
-            var m = Linq.Enumerable.FirstOrDefault(Linq.Enumerable.SelectMany(prefab.GetComponentsInChildren<MeshRenderer>(true), r => r.sharedMaterials), Usable);
+            var m = prefab.GetComponentsInChildren<MeshRenderer>(true).SelectMany(r => r.sharedMaterials).FirstOrDefault(Usable);
             if (m) return m;
         }
         return fallback;
